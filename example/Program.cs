@@ -102,16 +102,18 @@ public class World
         placed.DropResources();
     }
 
+    // The local positions of the piece's snap points.
+    public static string[] Snaps(GameObject go) => go.GetComponentsInChildren<Transform>(true)
+        .Where(t => t.CompareTag("snappoint")).Select(t => t.localPosition.ToString()).ToArray();
+
     // Prefab, name, tab, station, cost, usage tags, snap points and icon of a piece.
     public static string Describe(GameObject go)
     {
         var piece = go.GetComponent<Piece>();
         var cost = piece.m_resources.Select(r => r.m_amount + " " + r.m_resItem.name).ToArray();
-        var snaps = go.GetComponentsInChildren<Transform>(true)
-            .Where(t => t.CompareTag("snappoint")).Select(t => t.localPosition.ToString());
         return go.name + " '" + piece.m_name + "' " + piece.m_category + " at " +
                (piece.m_craftingStation ? piece.m_craftingStation.name : "no station") + ", cost " +
                (cost.Length == 0 ? "free" : string.Join(", ", cost)) + ", tags " + piece.m_usage +
-               ", snaps " + string.Join(" ", snaps) + ", icon " + (piece.m_icon ? piece.m_icon.name : "none");
+               ", snaps " + string.Join(" ", Snaps(go)) + ", icon " + (piece.m_icon ? piece.m_icon.name : "none");
     }
 }

@@ -64,9 +64,6 @@ namespace DvergrPieces.Tests
 
         public static string Cost(string prefab) => DvergrCatalog.FormatCost(
             Piece(prefab).m_resources.Select(r => new Req(r.m_resItem.name, r.m_amount)).ToArray());
-
-        public static string[] Snaps(string prefab) => World.Prefab(prefab).GetComponentsInChildren<Transform>(true)
-            .Where(t => t.CompareTag("snappoint")).Select(t => t.localPosition.ToString()).ToArray();
     }
 
     public class PluginTests
@@ -105,14 +102,14 @@ namespace DvergrPieces.Tests
         [Fact]
         public void SnapPointsAreExplicitCornersOrOriginAndAddedOnce()
         {
-            Assert.Equal(new[] { "(0.0, 2.0, 0.0)", "(0.0, -2.0, 0.0)" }, Game.Snaps("dvergrprops_wood_pole"));
+            Assert.Equal(new[] { "(0.0, 2.0, 0.0)", "(0.0, -2.0, 0.0)" }, World.Snaps(World.Prefab("dvergrprops_wood_pole")));
             Assert.Equal(new[]
             {
                 "(-2.0, 0.0, -2.0)", "(2.0, 0.0, -2.0)", "(-2.0, 0.0, 2.0)", "(2.0, 0.0, 2.0)",
                 "(-2.0, 0.5, -2.0)", "(2.0, 0.5, -2.0)", "(-2.0, 0.5, 2.0)", "(2.0, 0.5, 2.0)",
-            }, Game.Snaps("dvergrprops_wood_floor"));
-            Assert.Equal(new[] { "(0.0, 0.0, 0.0)" }, Game.Snaps("dvergrprops_chair"));
-            Assert.Equal(new[] { "(0.0, 1.0, 0.0)" }, Game.Snaps("dvergrprops_table"));
+            }, World.Snaps(World.Prefab("dvergrprops_wood_floor")));
+            Assert.Equal(new[] { "(0.0, 0.0, 0.0)" }, World.Snaps(World.Prefab("dvergrprops_chair")));
+            Assert.Equal(new[] { "(0.0, 1.0, 0.0)" }, World.Snaps(World.Prefab("dvergrprops_table")));
         }
 
         [Fact]
