@@ -224,7 +224,7 @@ namespace DvergrPieces
             piece.m_inCeilingOnly = false;
             piece.m_notOnFloor = false;
             piece.m_onlyInTeleportArea = false;
-            piece.m_allowedInDungeons = false;
+            piece.m_allowedInDungeons = true;
             piece.m_clipEverything = false;
             piece.m_clipGround = false;
             piece.m_allowRotatedOverlap = true;

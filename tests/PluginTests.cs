@@ -95,6 +95,7 @@ namespace DvergrPieces.Tests
 
             var pole = World.Prefab("dvergrprops_wood_pole");
             Assert.True(pole.GetComponent<Piece>().m_allowRotatedOverlap);
+            Assert.True(pole.GetComponent<Piece>().m_allowedInDungeons);
             Assert.True(pole.GetComponent<Piece>().m_randomTarget);
             Assert.Equal(LayerMask.NameToLayer("piece"), pole.layer);
         }
