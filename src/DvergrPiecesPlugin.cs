@@ -230,7 +230,7 @@ namespace DvergrPieces
             piece.m_allowRotatedOverlap = true;
             piece.m_repairPiece = false;
             piece.m_onlyInBiome = Heightmap.Biome.None;
-            ((StaticTarget)piece).m_randomTarget = true; // StaticTarget field
+            piece.m_randomTarget = true;
             piece.m_targetNonPlayerBuilt = false;
             return piece;
         }
