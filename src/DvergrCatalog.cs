@@ -257,10 +257,10 @@ namespace DvergrPieces
             int i = 0;
             // y is the outer loop, so the four bottom corners come before the four top ones, in
             // the order given above.
-            for (int y = -1; y <= 1; y += 2)
-                for (int z = -1; z <= 1; z += 2)
+            for (int sy = -1; sy <= 1; sy += 2)
+                for (int sz = -1; sz <= 1; sz += 2)
                     for (int sx = -1; sx <= 1; sx += 2)
-                        corners[i++] = new Point(center.X + sx * hx, center.Y + y * hy, center.Z + z * hz);
+                        corners[i++] = new Point(center.X + sx * hx, center.Y + sy * hy, center.Z + sz * hz);
             return corners;
         }
 

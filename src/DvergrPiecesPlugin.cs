@@ -369,20 +369,20 @@ namespace DvergrPieces
                 // Trigger colliders are skipped because they do not match the piece's solid shape.
                 if (box.isTrigger) continue;
 
-                var origin = new Point(box.center.x, box.center.y, box.center.z);
-                var extent = new Point(box.size.x, box.size.y, box.size.z);
-                var axis = DvergrCatalog.BoxCorners(origin, extent);
-                var clist = new List<Point>(axis.Length);
-                foreach (var c in axis)
+                var center = new Point(box.center.x, box.center.y, box.center.z);
+                var size = new Point(box.size.x, box.size.y, box.size.z);
+                var corners = DvergrCatalog.BoxCorners(center, size);
+                var points = new List<Point>(corners.Length);
+                foreach (var corner in corners)
                 {
                     // Corners go into world space through the collider's own transform and then
                     // back into the piece's local space. This way a collider on a scaled or
                     // rotated child still yields corners relative to the piece.
-                    Vector3 local = box.transform.TransformPoint(new Vector3(c.X, c.Y, c.Z));
-                    Vector3 localToPiece = go.transform.InverseTransformPoint(local);
-                    clist.Add(new Point(localToPiece.x, localToPiece.y, localToPiece.z));
+                    Vector3 world = box.transform.TransformPoint(new Vector3(corner.X, corner.Y, corner.Z));
+                    Vector3 pieceLocal = go.transform.InverseTransformPoint(world);
+                    points.Add(new Point(pieceLocal.x, pieceLocal.y, pieceLocal.z));
                 }
-                return clist;
+                return points;
             }
 
             return new[] { new Point(0f, 0f, 0f) };
