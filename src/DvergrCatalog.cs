@@ -66,7 +66,7 @@ namespace DvergrPieces
         // Fallback icon for pieces whose own icon cannot be rendered.
         public const string FallbackIconDonor = "piece_hexagonal_door";
 
-        // Known piece_toggle values; unknown names log a warning and are skipped for that piece.
+        // Known UsageTagFlags names; unknown names log a warning and are skipped for that piece.
         public static readonly string[] KnownTags =
         {
             "Misc", "Building", "Floor", "Wall", "Roof", "Architecture",
@@ -271,7 +271,7 @@ namespace DvergrPieces
         public static bool ChargesCost(bool freePieces) => !freePieces;
 
         // Player-placed pieces refund on deconstruction; world-generated pieces refund only with
-        // WorldPiecesRefund (BEH-2-2).
+        // WorldPiecesRefund.
         public static bool RefundsCost(bool placedByPlayer, bool worldRefundSetting) =>
             placedByPlayer || worldRefundSetting;
 
